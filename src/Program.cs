@@ -69,7 +69,7 @@ namespace SYDJConversion
                                         {
                                             if(File.Exists(Path.Combine(version, "dashboard.json")))
                                             {
-                                                var jsonString = File.ReadAllText($"{version}\\dashboard.json");
+                                                var jsonString = File.ReadAllText(Path.Combine(version, "dashboard.json"));
                                                 var dashboardContent = JsonConvert.DeserializeObject<DashboardJson>(jsonString);
 
                                                 // The archive takes the dashboard name in lower

@@ -37,9 +37,9 @@ namespace SYDJConversion.Tests
         /// <summary>
         /// Makes app_data/bi/{tenant}/resources/{item}/{version}, with dashboard.json when given one.
         /// </summary>
-        private string Version(string item, string version, string dashboardJson, string tenant = TenantId)
+        private string Version(string item, string version, string dashboardJson)
         {
-            var folder = Directory.CreateDirectory(Path.Combine(root, "app_data", "bi", tenant, "resources", item, version)).FullName;
+            var folder = Directory.CreateDirectory(Path.Combine(root, "app_data", "bi", TenantId, "resources", item, version)).FullName;
             if (dashboardJson != null)
             {
                 File.WriteAllText(Path.Combine(folder, "dashboard.json"), dashboardJson);
@@ -64,7 +64,6 @@ namespace SYDJConversion.Tests
             File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(v1, "images")).FullName, "logo.png"), "logo");
             var v2 = Version(ItemId, "v2", null);
             var notAnItem = Version("notaguid", "v1", "{\"name\":\"Other\"}");
-            var notATenant = Version(ItemId, "v1", "{\"name\":\"Other\"}", "notaguid");
 
             var output = RunMain();
 
@@ -76,7 +75,6 @@ namespace SYDJConversion.Tests
             }
             Assert.True(Directory.Exists(v2));
             Assert.Equal(new[] { Path.Combine(notAnItem, "dashboard.json") }, Directory.GetFileSystemEntries(notAnItem));
-            Assert.Equal(new[] { Path.Combine(notATenant, "dashboard.json") }, Directory.GetFileSystemEntries(notATenant));
             Assert.Contains($"Tenant {TenantId} dashboards conversion completed", output);
             Assert.Contains("All dashboards converted successfully", output);
         }

@@ -238,7 +238,7 @@ namespace SYDJConversion
             }
             foreach (var subDirectoryInfo in directoryInfo.GetDirectories())
             {
-                var innerParentFolderName = parentFolderName + @"/" + subDirectoryInfo.Name;
+                var innerParentFolderName = (string.IsNullOrWhiteSpace(parentFolderName) ? string.Empty : parentFolderName + @"/") + subDirectoryInfo.Name;
                 AddFilesToArchive(subDirectoryInfo, zipArchive, zipFilePath, innerParentFolderName);
                 // The subfolder is listed only after its own files, so the deletion pass removes
                 // the files first and the folder is empty by the time it is reached.

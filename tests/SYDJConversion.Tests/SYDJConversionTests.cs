@@ -71,7 +71,7 @@ namespace SYDJConversion.Tests
             Assert.Equal(new[] { sydjPath }, Directory.GetFileSystemEntries(v1));
             using (var archive = ZipFile.OpenRead(sydjPath))
             {
-                Assert.Equal(new[] { "dashboard.json", "/images/logo.png" }, archive.Entries.Select(e => e.FullName));
+                Assert.Equal(new[] { "dashboard.json", "images/logo.png" }, archive.Entries.Select(e => e.FullName));
             }
             Assert.True(Directory.Exists(v2));
             Assert.Equal(new[] { Path.Combine(notAnItem, "dashboard.json") }, Directory.GetFileSystemEntries(notAnItem));

@@ -189,9 +189,9 @@ namespace SYDJConversion
                     File.Delete(zipFilePath);
                 }
 
-                // Replace changes every ".zip" in the path, e.g. "c:\v1\sales.zip" becomes
-                // "c:\v1\sales.sydj".
-                var sydjPath = zipFilePath.Replace(".zip", ".sydj");
+                // ChangeExtension changes only the file's own extension, e.g. "c:\v1\sales.zip"
+                // becomes "c:\v1\sales.sydj".
+                var sydjPath = Path.ChangeExtension(zipFilePath, ".sydj");
                 if(File.Exists(sydjPath))
                 {
                     File.Delete(sydjPath);
@@ -211,9 +211,8 @@ namespace SYDJConversion
                         AddFilesToArchive(folderInfo, archive, zipFilePath);
                     }
                 }
-                // Split keeps the text before the first ".zip", so "sales.zip" is renamed to
-                // "sales.sydj".
-                File.Move(zipFilePath, zipFilePath.Split(".zip")[0] + ".sydj");                
+                // "sales.zip" is renamed to "sales.sydj", the path cleaned above.
+                File.Move(zipFilePath, sydjPath);                
                 return true;
             }
             catch

@@ -165,7 +165,8 @@ namespace SYDJConversion
                 }
 
                 // Another pass runs only if this pass removed something and paths remain. A return
-                // value of 10 means ten passes ran and some paths were still left.
+                // value of 10 means some paths were still left, after ten passes or a pass that
+                // removed nothing.
                 if (DeleteFiles.Any())
                 {
                     retryCount++;
@@ -175,7 +176,7 @@ namespace SYDJConversion
                     }
                 }
             }
-            return retryCount;
+            return DeleteFiles.Any() ? 10 : retryCount;
         }
         public static bool ZipFolders(string folderPath, string zipFilePath)
         {

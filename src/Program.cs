@@ -202,7 +202,6 @@ namespace SYDJConversion
                 {
                     using (ZipArchive archive = new ZipArchive(zipToCreate, ZipArchiveMode.Create))
                     {
-                        string folderName = Path.GetFileName(folderPath);
                         if (!Directory.Exists(folderPath))
                         {
                             Console.WriteLine($"Folder '{folderPath}' does not exist.");
